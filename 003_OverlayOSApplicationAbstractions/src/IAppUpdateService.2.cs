@@ -7,7 +7,7 @@ namespace OverlayOS.Application.Abstractions;
 /// <summary>
 /// Interface for checking application updates.
 /// </summary>
-public interface IAppUpdateService
+public partial interface IAppUpdateService
 {
     /// <summary>
     /// Checks for application updates.

@@ -3,7 +3,7 @@ namespace OverlayOS.Application.Abstractions;
 /// <summary>
 /// Checks for application updates published on GitHub.
 /// </summary>
-public interface IAppUpdateService
+public partial interface IAppUpdateService
 {
     /// <summary>
     /// Checks if a newer version of the app is available on GitHub.

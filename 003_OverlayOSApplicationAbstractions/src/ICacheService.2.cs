@@ -7,7 +7,7 @@ namespace OverlayOS.Application.Abstractions;
 /// <summary>
 /// Interface for cache operations.
 /// </summary>
-public interface ICacheService
+public partial interface ICacheService
 {
     /// <summary>
     /// Gets a cached value.

@@ -3,7 +3,7 @@ namespace OverlayOS.Application.Abstractions;
 /// <summary>
 /// Application-level cache abstraction.
 /// </summary>
-public interface ICacheService
+public partial interface ICacheService
 {
     /// <summary>Retrieves from cache or invokes factory and caches the result.</summary>
     System.Threading.Tasks.Task<T?> GetOrCreateAsync<T>(
@@ -13,21 +13,6 @@ public interface ICacheService
 
     /// <summary>Synchronously retrieves from cache or invokes factory.</summary>
     T? GetOrCreate<T>(string key, System.Func<T?> factory, System.TimeSpan? expiry = null) where T : class;
-
-    /// <summary>Stores value in cache.</summary>
-    void Set<T>(string key, T value, System.TimeSpan? expiry = null);
-
-    /// <summary>Removes a specific key.</summary>
-    void Remove(string key);
-
-    /// <summary>Removes all keys matching a prefix.</summary>
-    void RemoveByPrefix(string prefix);
-
-    /// <summary>Clears all cached data.</summary>
-    void Clear();
-
-    /// <summary>Returns cache statistics for diagnostics.</summary>
-    CacheStatistics GetStatistics();
 }
 
 /// <summary>

@@ -8,7 +8,7 @@ namespace OverlayOS.Application.Abstractions;
 /// <summary>
 /// Interface for managing permission consents.
 /// </summary>
-public interface IPermissionConsentService
+public partial interface IPermissionConsentService
 {
     /// <summary>
     /// Requests user consent for package permissions.

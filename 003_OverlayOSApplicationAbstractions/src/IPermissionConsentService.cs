@@ -3,7 +3,7 @@ namespace OverlayOS.Application.Abstractions;
 using OverlayOS.Domain.ValueObjects;
 
 /// <summary>Manages the permission consent flow when installing or enabling tools.</summary>
-public interface IPermissionConsentService
+public partial interface IPermissionConsentService
 {
     /// <summary>Asks the user to approve requested permissions. Returns granted subset and whether to remember.</summary>
     Task<PermissionConsentResult> RequestConsentAsync(

@@ -88,4 +88,14 @@ public record ToolUninstallOptions
     /// If true, skip confirmation prompts.
     /// </summary>
     public bool Force { get; init; }
+
+    /// <summary>
+    /// If true, end running processes that hold the tool's files before removing them.
+    /// </summary>
+    public bool TerminateRunningProcesses { get; init; }
+
+    /// <summary>
+    /// If true, clear read-only attributes so the tool's files can be deleted.
+    /// </summary>
+    public bool ClearReadOnlyAttributes { get; init; } = true;
 }

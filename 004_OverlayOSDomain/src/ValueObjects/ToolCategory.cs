@@ -89,7 +89,17 @@ public enum ToolSource
     /// <summary>
     /// Custom user-created tool.
     /// </summary>
-    Custom = 2
+    Custom = 2,
+
+    /// <summary>
+    /// Tool recovered from files on disk that had no record.
+    /// </summary>
+    Local = 3,
+
+    /// <summary>
+    /// System tool that cannot be uninstalled.
+    /// </summary>
+    System = 4
 }
 
 /// <summary>
