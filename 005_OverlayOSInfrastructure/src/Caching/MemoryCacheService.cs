@@ -75,7 +75,26 @@ public sealed class MemoryCacheService : ICacheService, IDisposable
         string key,
         Func<CancellationToken, Task<T>> factory,
         TimeSpan? expiration = null,
-        CancellationToken cancellationToken = default) where T : class
+        CancellationToken cancellationToken = default) where T : class =>
+        (await GetOrCreateCoreAsync<T>(key, async ct => await factory(ct), expiration, cancellationToken).ConfigureAwait(false))!;
+
+    /// <inheritdoc/>
+    public Task<T?> GetOrCreateAsync<T>(string key, Func<Task<T?>> factory, TimeSpan? expiry = null) where T : class =>
+        GetOrCreateCoreAsync<T>(key, _ => factory(), expiry, CancellationToken.None);
+
+    /// <inheritdoc/>
+    public T? GetOrCreate<T>(string key, Func<T?> factory, TimeSpan? expiry = null) where T : class =>
+        GetOrCreateCoreAsync<T>(key, _ => Task.FromResult(factory()), expiry, CancellationToken.None).GetAwaiter().GetResult();
+
+    /// <summary>
+    /// Returns the cached value or runs the factory once under the lock; a null from the factory
+    /// is returned and not cached.
+    /// </summary>
+    private async Task<T?> GetOrCreateCoreAsync<T>(
+        string key,
+        Func<CancellationToken, Task<T?>> factory,
+        TimeSpan? expiration,
+        CancellationToken cancellationToken) where T : class
     {
         ObjectDisposedException.ThrowIf(_disposed, this);
 
@@ -99,7 +118,10 @@ public sealed class MemoryCacheService : ICacheService, IDisposable
 
             // Create and cache the value
             var value = await factory(cancellationToken).ConfigureAwait(false);
-            Set(key, value, expiration);
+            if (value != null)
+            {
+                Set(key, value, expiration);
+            }
 
             return value;
         }

@@ -61,6 +61,9 @@ public class DataBootstrapper
             }
         }
 
+        // Closed again, or EnsureDeleted below would leave this connection on the old file.
+        context.Database.CloseConnection();
+
         // Get the model to see what tables should exist
         var model = context.Model;
         List<string> missingTables = new List<string>();

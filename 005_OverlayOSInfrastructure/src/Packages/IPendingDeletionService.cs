@@ -7,4 +7,10 @@ public interface IPendingDeletionService
     /// </summary>
     void MarkForDeletion(string directoryPath);
     void ProcessPendingDeletions();
+
+    /// <summary>
+    /// Moves the tool's folder out of the Community folder and marks it for deletion on next
+    /// startup; returns where it went, or null when the move failed.
+    /// </summary>
+    Task<string?> MarkForPendingDeletionAsync(string toolKey, CancellationToken cancellationToken);
 }

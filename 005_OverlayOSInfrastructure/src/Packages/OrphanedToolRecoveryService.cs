@@ -174,10 +174,11 @@ public sealed class OrphanedToolRecoveryService : IOrphanedToolRecoveryService
         return existingTool is not null;
     }
 
-    private static (ToolPackage Package, InstalledTool InstalledTool) CreatePackageFromManifest(
+    internal static (ToolPackage Package, InstalledTool InstalledTool) CreatePackageFromManifest(
         OrphanedManifestDto manifest,
         string packageId,
-        string packageFolder)
+        string packageFolder,
+        ToolSource source = ToolSource.Local)
     {
         // A missing or unparseable version falls back to 1.0.0 rather than failing the recovery.
         var version = SemanticVersion.TryParse(manifest.Version ?? "1.0.0", out var parsed)
@@ -193,12 +194,13 @@ public sealed class OrphanedToolRecoveryService : IOrphanedToolRecoveryService
             ? cat
             : ToolCategory.General;
 
-        // Recovered packages are always marked Local regardless of where they came from, and the
-        // default size is 300 by 200 when not specified.
+        // Recovered packages are always marked Local regardless of where they came from (the
+        // loader passes Community for a package being installed), and the default size is 300 by
+        // 200 when not specified.
         var options = new ToolPackageOptions
         {
             Author = author,
-            Source = ToolSource.Local,
+            Source = source,
             Category = category,
             Icon = manifest.Icon,
             DefaultWidth = manifest.DefaultSize?.Width ?? 300,
@@ -227,6 +229,7 @@ public sealed class OrphanedToolRecoveryService : IOrphanedToolRecoveryService
             package.DisplayName,
             package.Source,
             package.Version);
+        installedTool.SetInstallPath(packageFolder);
 
         return (package, installedTool);
     }

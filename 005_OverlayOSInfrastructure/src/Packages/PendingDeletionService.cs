@@ -92,6 +92,31 @@ public class PendingDeletionService : IPendingDeletionService
         }
     }
 
+    /// <summary>
+    /// Moves %AppData%/OverlayOS/tools/Community/&lt;toolKey&gt; into the pending-deletion folder
+    /// under %LocalAppData%/OverlayOS and marks it for deletion on next startup.
+    /// </summary>
+    public Task<string?> MarkForPendingDeletionAsync(string toolKey, CancellationToken cancellationToken)
+    {
+        cancellationToken.ThrowIfCancellationRequested();
+        var toolFolder = Path.Combine(
+            Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "OverlayOS", "tools", "Community", toolKey);
+        try
+        {
+            var pendingRoot = Path.Combine(Path.GetDirectoryName(_pendingDeletionsFile)!, "pending-deletion");
+            Directory.CreateDirectory(pendingRoot);
+            var target = Path.Combine(pendingRoot, $"{toolKey}-{Guid.NewGuid():N}");
+            Directory.Move(toolFolder, target);
+            MarkForDeletion(target);
+            return Task.FromResult<string?>(target);
+        }
+        catch (Exception ex)
+        {
+            _logger.LogWarning(ex, "Failed to move {Path} to pending deletion", toolFolder);
+            return Task.FromResult<string?>(null);
+        }
+    }
+
     private bool TryDeleteDirectory(string path)
     {
         // A missing folder counts as deleted.

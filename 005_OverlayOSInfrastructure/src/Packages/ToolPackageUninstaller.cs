@@ -52,7 +52,7 @@ public class ToolPackageUninstaller : IToolPackageUninstaller
         if (package is null)
             return 0;
 
-        var instances = await _toolInstanceRepository.GetByToolIdAsync(package.Id, cancellationToken);
+        var instances = await _toolInstanceRepository.GetByToolKeyAsync(package.ToolKey, cancellationToken);
         // A null list from the repository counts as zero instances.
         return instances?.Count ?? 0;
     }
@@ -73,9 +73,9 @@ public class ToolPackageUninstaller : IToolPackageUninstaller
             return ToolPackageUninstallResult.Failure("System tools cannot be uninstalled.");
         }
 
-        // The package is looked up by the tool's ToolPackageId and is required: without it,
+        // The package is looked up by the tool's PackageId and is required: without it,
         // nothing is touched on disk.
-        var package = await _packageRepository.GetByIdAsync(installedTool.ToolPackageId, cancellationToken);
+        var package = await _packageRepository.GetByIdAsync(installedTool.PackageId, cancellationToken);
         if (package is null)
         {
             return ToolPackageUninstallResult.Failure("Associated package not found.");
@@ -89,12 +89,12 @@ public class ToolPackageUninstaller : IToolPackageUninstaller
         try
         {
             // Phase 1: Quiesce - Stop any running instances
-            var instances = await _toolInstanceRepository.GetByToolIdAsync(package.Id, cancellationToken);
+            var instances = await _toolInstanceRepository.GetByToolKeyAsync(package.ToolKey, cancellationToken);
             if (instances is not null)
             {
                 foreach (var instance in instances)
                 {
-                    _logger.LogInformation("Stopping instance {InstanceId} for tool {ToolKey}", instance.InstanceId, package.ToolKey);
+                    _logger.LogInformation("Stopping instance {InstanceId} for tool {ToolKey}", instance.Id, package.ToolKey);
                     removedInstances++;
                 }
             }
@@ -170,11 +170,15 @@ public class ToolPackageUninstaller : IToolPackageUninstaller
                 }
             }
 
+            // Phase 4: the records go, so the tool shows as not installed and can be installed again.
+            await _installedToolRepository.RemoveAsync(installedTool.Id, cancellationToken);
+            await _packageRepository.RemoveAsync(package.Id, cancellationToken);
+            await _unitOfWork.SaveChangesAsync(cancellationToken);
+
             _logger.LogInformation("Uninstalled {ToolKey}, removed {InstanceCount} running instances",
                 installedTool.ToolKey, removedInstances);
 
-            // Success is also returned when InstallPath is empty or the directory is already gone;
-            // no repository record is removed on this path.
+            // Success is also returned when InstallPath is empty or the directory is already gone.
             return ToolPackageUninstallResult.Success(package.PackageId, removedInstances);
         }
         catch (Exception ex)

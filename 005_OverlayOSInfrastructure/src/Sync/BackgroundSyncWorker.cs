@@ -173,7 +173,7 @@ public sealed class BackgroundSyncWorker : IDisposable, ISyncStatusProvider
 
                 // Items still inside their backoff window are skipped silently and counted neither
                 // as processed nor as failed.
-                if (!ExponentialBackoff.IsReadyForRetry(item.AttemptCount, item.LastAttemptUtc, backoffBaseSeconds: 5))
+                if (!ExponentialBackoff.IsReadyForRetry(item.AttemptCount, item.LastAttemptUtc, baseDelaySeconds: 5))
                 {
                     continue;
                 }

@@ -34,13 +34,19 @@ public sealed class AppUpdateService : IAppUpdateService
         _options = options;
     }
 
-    public async Task<AppUpdateCheckResult> CheckForUpdateAsync(CancellationToken cancellationToken = default)
+    public Task<AppUpdateCheckResult> CheckForUpdateAsync(CancellationToken cancellationToken = default) =>
+        CheckForUpdateAsync(GetCurrentVersion(), cancellationToken);
+
+    public Task<AppUpdateCheckResult> CheckForUpdateAsync(string currentVersion) =>
+        CheckForUpdateAsync(currentVersion, CancellationToken.None);
+
+    private async Task<AppUpdateCheckResult> CheckForUpdateAsync(string currentVersion, CancellationToken cancellationToken)
     {
         // A disabled or blank feed is reported as "no update", not as a failure, so callers see
         // nothing to act on.
         if (!_options.Enabled || string.IsNullOrWhiteSpace(_options.UpdateCheckUrl))
         {
-            return AppUpdateCheckResult.NoUpdate(GetCurrentVersion());
+            return AppUpdateCheckResult.NoUpdate(currentVersion);
         }
 
         try
@@ -66,7 +72,6 @@ public sealed class AppUpdateService : IAppUpdateService
                 return AppUpdateCheckResult.Failure("Invalid response from update server.");
             }
 
-            var currentVersion = GetCurrentVersion();
             // A leading "v" is stripped so "v1.4.2" parses as 1.4.2; a missing tag becomes 0.0.0,
             // which never counts as newer.
             var latestVersion = release.TagName?.TrimStart('v') ?? "0.0.0";
@@ -93,7 +98,7 @@ public sealed class AppUpdateService : IAppUpdateService
         }
         catch (OperationCanceledException)
         {
-            return AppUpdateCheckResult.NoUpdate(GetCurrentVersion());
+            return AppUpdateCheckResult.NoUpdate(currentVersion);
         }
         catch (Exception ex)
         {
