@@ -1,0 +1,15 @@
+namespace OverlayOS.Infrastructure.Storage;
+
+/// <summary>
+/// Where the MinIO (S3-compatible) asset storage is and which buckets it uses.
+/// </summary>
+public sealed class MinioStorageOptions
+{
+    public string Endpoint { get; set; } = "127.0.0.1:9000";
+    public string PublicEndpoint { get; set; } = "http://127.0.0.1:9000";
+    public string AccessKey { get; set; } = string.Empty;
+    public string SecretKey { get; set; } = string.Empty;
+    public bool UseSSL { get; set; }
+    public string PreviewsBucket { get; set; } = "previews";
+    public string PackagesBucket { get; set; } = "packages";
+}
