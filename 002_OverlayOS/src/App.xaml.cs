@@ -12,7 +12,7 @@ using System.Windows;
 
 namespace OverlayOS;
 
-public partial class App : Application
+public partial class App : System.Windows.Application
 {
     private TrayIconManager? _trayIconManager;
     private ShellWindow? _shellWindow;
@@ -246,10 +246,10 @@ public partial class App : Application
     private void InitializeTrayIcon()
     {
         _trayIconManager = new TrayIconManager(
-            onClick: () => ShowHome(),
-            onLibrary: () => ShowLibrary(),
-            onStore: () => ShowStore(),
-            onExit: () => Shutdown());
+            onHomeClicked: () => ShowHome(),
+            onLibraryClicked: () => ShowLibrary(),
+            onStoreClicked: () => ShowStore(),
+            onExitClicked: () => Shutdown());
 
         _trayIconManager.Initialize();
     }
@@ -310,12 +310,13 @@ public partial class App : Application
 
         AppDomain.CurrentDomain.UnhandledException += (_, args) =>
         {
-            // Non-Exception objects are ignored. This handler only logs and cannot stop the
-            // process from terminating.
+            // Non-Exception objects are ignored. This handler only logs, writes a crash report and
+            // cannot stop the process from terminating.
             if (args.ExceptionObject is Exception ex)
             {
                 Log.Fatal(ex, "Unhandled non-UI exception");
                 TelemetryEventSource.Log.UnhandledException(ex.Message);
+                new ErrorHandling.CrashReportService().CaptureCrashReport(ErrorHandling.AppError.Critical(ex, "The app stopped unexpectedly."));
             }
         };
 

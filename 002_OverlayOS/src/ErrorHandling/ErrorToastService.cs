@@ -28,7 +28,7 @@ public sealed class ErrorToastService : IErrorToastService
     {
         // Invoke blocks the caller until the toast is shown. It does nothing when there is no
         // Application instance.
-        Application.Current?.Dispatcher.Invoke(() => ShowToast(appError));
+        System.Windows.Application.Current?.Dispatcher.Invoke(() => ShowToast(appError));
     }
 
     /// <summary>
@@ -53,7 +53,7 @@ public sealed class ErrorToastService : IErrorToastService
     public void Hide()
     {
         // Does nothing if no toast is open.
-        Application.Current?.Dispatcher.Invoke(CloseToast);
+        System.Windows.Application.Current?.Dispatcher.Invoke(CloseToast);
     }
 
     private void ShowToast(AppError error)

@@ -3,8 +3,6 @@ using System.IO;
 using System.Windows;
 using System.Windows.Media.Imaging;
 using Serilog;
-using OverlayOS.Application.UseCases.Tools;
-using OverlayOS.Presentation.Views.Windows;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using OverlayOS.Services;

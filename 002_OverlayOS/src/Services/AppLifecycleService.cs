@@ -1,0 +1,10 @@
+namespace OverlayOS.Services;
+
+/// <summary>
+/// Ends the app through the WPF application.
+/// </summary>
+public sealed class AppLifecycleService(App app) : IAppLifecycleService
+{
+    /// <inheritdoc />
+    public void Shutdown() => app.Dispatcher.Invoke(app.Shutdown);
+}

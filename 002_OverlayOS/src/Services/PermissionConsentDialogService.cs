@@ -1,0 +1,34 @@
+using OverlayOS.Application.Abstractions;
+using OverlayOS.Domain.ValueObjects;
+using OverlayOS.ViewModels;
+using OverlayOS.Views;
+
+namespace OverlayOS.Services;
+
+/// <summary>
+/// Shows the permission consent dialog; this is what ServiceLocator hands PermissionConsentService.
+/// </summary>
+public static class PermissionConsentDialogService
+{
+    /// <summary>
+    /// Shows the dialog on the UI thread and returns the user's answer; closing the window without
+    /// one gives Cancelled.
+    /// </summary>
+    public static Task<PermissionConsentResult> ShowDialogAsync(
+        string packageId, string toolName, ToolPermission requestedPermissions, SignerInfo? signerInfo)
+    {
+        return System.Windows.Application.Current.Dispatcher.InvokeAsync(() =>
+        {
+            var viewModel = new PermissionConsentDialogViewModel();
+            viewModel.Initialize(packageId, toolName, requestedPermissions, signerInfo);
+            var dialog = new PermissionConsentDialog
+            {
+                DataContext = viewModel,
+                Owner = System.Windows.Application.Current.MainWindow
+            };
+            viewModel.RequestClose += (_, _) => dialog.Close();
+            dialog.ShowDialog();
+            return viewModel.Result ?? PermissionConsentResult.Cancelled();
+        }).Task;
+    }
+}
