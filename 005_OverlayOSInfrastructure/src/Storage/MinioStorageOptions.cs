@@ -5,11 +5,11 @@ namespace OverlayOS.Infrastructure.Storage;
 /// </summary>
 public sealed class MinioStorageOptions
 {
-    public string Endpoint { get; set; } = "127.0.0.1:9000";
-    public string PublicEndpoint { get; set; } = "http://127.0.0.1:9000";
+    public string Endpoint { get; set; } = string.Empty;
+    public string PublicEndpoint { get; set; } = string.Empty;
     public string AccessKey { get; set; } = string.Empty;
     public string SecretKey { get; set; } = string.Empty;
     public bool UseSSL { get; set; }
-    public string PreviewsBucket { get; set; } = "previews";
-    public string PackagesBucket { get; set; } = "packages";
+    public string PreviewsBucket { get; set; } = string.Empty;
+    public string PackagesBucket { get; set; } = string.Empty;
 }
