@@ -155,11 +155,10 @@ public partial class App : System.Windows.Application
         Dispatcher.Invoke(() =>
         {
             using var scope = CorrelationContext.BeginScope("restore-tools-startup");
-            // Requires InitializeShell to have run first; the bang operator assumes _shellWindow
-            // is set. The service registered here replaces the one registered in InitializeShell.
-            var toolWindowService = new ToolWindowService(new ShellWindowService(_shellWindow!));
-            ServiceLocator.RegisterToolWindowService(toolWindowService);
-            toolWindowService.RestoreTools();
+            // Requires InitializeShell to have run first. The restore runs through the service
+            // registered there, the one every page was handed.
+            if (ServiceLocator.ToolWindowService is ToolWindowService toolWindowService)
+                toolWindowService.RestoreTools();
         });
     }
 
@@ -243,13 +242,24 @@ public partial class App : System.Windows.Application
         InitializeShell();
     }
 
+    /// <summary>
+    /// Saves the open tools' states while their windows are still open, then shuts down. Shutdown
+    /// closes every window before OnExit runs.
+    /// </summary>
+    internal void ExitApp()
+    {
+        if (ServiceLocator.ToolWindowService is ToolWindowService tws)
+            tws.SaveAllToolStates();
+        Shutdown();
+    }
+
     private void InitializeTrayIcon()
     {
         _trayIconManager = new TrayIconManager(
             onHomeClicked: () => ShowHome(),
             onLibraryClicked: () => ShowLibrary(),
             onStoreClicked: () => ShowStore(),
-            onExitClicked: () => Shutdown());
+            onExitClicked: () => ExitApp());
 
         _trayIconManager.Initialize();
     }

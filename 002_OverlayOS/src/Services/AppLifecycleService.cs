@@ -6,5 +6,5 @@ namespace OverlayOS.Services;
 public sealed class AppLifecycleService(App app) : IAppLifecycleService
 {
     /// <inheritdoc />
-    public void Shutdown() => app.Dispatcher.Invoke(app.Shutdown);
+    public void Shutdown() => app.Dispatcher.Invoke(app.ExitApp);
 }

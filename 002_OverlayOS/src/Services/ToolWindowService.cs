@@ -25,6 +25,9 @@ namespace OverlayOS.Services
     {
         private bool _areToolsVisible;
 
+        // Set once the states are saved for exit, so the windows shutdown closes keep their rows.
+        private bool _isExiting;
+
         // Track running tool windows by tool key
         private readonly Dictionary<string, Window> _runningTools;
 
@@ -241,22 +244,14 @@ namespace OverlayOS.Services
 
             System.Windows.Application.Current.Dispatcher.Invoke(() =>
             {
-                foreach (Window window in System.Windows.Application.Current.Windows)
+                // Acts on the running tool windows this service tracks, whatever window type the
+                // tool made. Other windows are left as they are.
+                foreach (var window in _runningTools.Values)
                 {
-                    // The shell window is always skipped, whatever its namespace.
-                    if (window is ShellWindow)
-                        continue;
-
-                    // Tool windows are recognised by their type's namespace containing "Tools". It
-                    // scans every application window, not _runningTools. Windows from other
-                    // namespaces are left as they are.
-                    if (window.GetType().Namespace?.Contains("Tools") ?? false)
-                    {
-                        if (_areToolsVisible)
-                            window.Show();
-                        else
-                            window.Hide();
-                    }
+                    if (_areToolsVisible)
+                        window.Show();
+                    else
+                        window.Hide();
                 }
             });
         }
@@ -415,6 +410,7 @@ namespace OverlayOS.Services
 
         public void SaveAllToolStates()
         {
+            _isExiting = true;
             try
             {
                 // Flush latest position + size for every running tool before shutdown
@@ -463,14 +459,15 @@ namespace OverlayOS.Services
             // Clean up when the window closes
             window.Closed += (_, _) =>
             {
-                // Closing a tool deletes its row from the database, so only tools still open when
-                // state was last saved are reopened at startup.
+                // Closing a tool deletes its row from the database. The windows closed by exit keep
+                // theirs, so the tools open at exit are reopened at startup.
                 _runningTools.Remove(toolKey);
 
                 if (_toolInstanceIds.TryGetValue(toolKey, out var instanceId))
                 {
                     _toolInstanceIds.Remove(toolKey);
-                    DeleteToolInstanceAsync(instanceId);
+                    if (!_isExiting)
+                        DeleteToolInstanceAsync(instanceId);
                 }
 
                 // Cancel any pending timer

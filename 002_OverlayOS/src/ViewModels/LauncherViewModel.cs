@@ -88,10 +88,11 @@ public partial class LauncherViewModel : ObservableObject
         try
         {
             _logger.Information("Launching tool from Home: {ToolKey}", tool.ToolKey);
+            var wasRunning = tool.IsRunning;
             await _toolWindowService.ShowCommunityToolAsync(
                 tool.ToolKey, tool.Name, tool.InstallPath, tool.EntryFile,
                 tool.DefaultWidth, tool.DefaultHeight);
-            if (!tool.IsRunning)
+            if (!wasRunning && tool.IsRunning)
                 _userNotificationService.ShowInfo($"Launched {tool.Name}", "Tool Launched");
         }
         catch (Exception ex)

@@ -210,6 +210,7 @@ public partial class ToolLibraryViewModel : ObservableObject
             _logger.Information("Adding tool: {ToolKey}", item.ToolKey);
 
             // Tool might be running already or being launched - just show it
+            var wasRunning = item.IsRunning;
             await _toolWindowService.ShowCommunityToolAsync(
                 item.ToolKey,
                 item.Name,
@@ -218,8 +219,8 @@ public partial class ToolLibraryViewModel : ObservableObject
                 item.DefaultWidth,
                 item.DefaultHeight);
 
-            // Only show notification if tool is actually launching
-            if (!item.IsRunning)
+            // Only show notification if the tool was not running and now is
+            if (!wasRunning && item.IsRunning)
             {
                 _notificationService.ShowInfo($"Launched {item.Name}", "Tool Launched");
             }

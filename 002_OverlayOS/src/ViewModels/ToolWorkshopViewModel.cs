@@ -530,9 +530,9 @@ public partial class ToolWorkshopViewModel : ObservableObject
             var manifestPath = Path.Combine(installPath, "manifest.json");
             if (!File.Exists(manifestPath)) return;
 
-            // With ConfigureAwait(false), the rest of this method, including the launch call and
-            // the catch's notification, may run off the UI thread.
-            var manifestContent = await File.ReadAllTextAsync(manifestPath).ConfigureAwait(false);
+            // The rest of this method, including the launch call that creates the window, continues
+            // on the UI thread.
+            var manifestContent = await File.ReadAllTextAsync(manifestPath);
             var manifest = JsonSerializer.Deserialize<ToolManifest>(manifestContent, _jsonOptions);
             if (manifest == null) return;
 
