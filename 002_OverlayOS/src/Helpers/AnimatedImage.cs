@@ -280,6 +280,8 @@ public class AnimatedImage : MediaElement
                     try
                     {
                         Source = new Uri(path, UriKind.Absolute);
+                        // In Manual mode a new Source opens only once Play or Pause asks for it.
+                        Pause();
                     }
                     catch (Exception ex)
                     {
@@ -315,8 +317,9 @@ public class AnimatedImage : MediaElement
                     // swallowed, leaving Source null.
                     var uri = new Uri(path, UriKind.Absolute);
                     Source = uri;
-                    // Media will play automatically via MediaOpened event if EnableVideoPlayback is true
-                    // If EnableVideoPlayback is false, widget will be preloaded but paused
+                    // Pause asks for the open. MediaOpened then plays if EnableVideoPlayback is true
+                    // and otherwise leaves the widget preloaded but paused.
+                    Pause();
                 }
                 catch (Exception ex)
                 {

@@ -73,6 +73,12 @@ public partial class ToolLibraryViewModel : ObservableObject
         {
             System.Windows.Application.Current.Dispatcher.Invoke(() => LoadToolsAsync());
         });
+
+        // Listen for uninstalls, from this page or the Marketplace
+        WeakReferenceMessenger.Default.Register<ToolUninstalledMessage>(this, (_, _) =>
+        {
+            System.Windows.Application.Current.Dispatcher.Invoke(() => LoadToolsAsync());
+        });
     }
 
     public ObservableCollection<CommunityToolItem> FilteredTools => _filteredTools;

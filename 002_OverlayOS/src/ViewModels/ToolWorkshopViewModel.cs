@@ -234,8 +234,14 @@ public partial class ToolWorkshopViewModel : ObservableObject
             await using var stream = await response.Content.ReadAsStreamAsync(cts.Token);
             // FileMode.Create overwrites an existing file, and the final true opens the stream for
             // async I/O.
-            await using var fileStream = new FileStream(cachePath, FileMode.Create, FileAccess.Write, FileShare.None, 8192, true);
-            await stream.CopyToAsync(fileStream, cts.Token);
+            // Written under a temporary name and moved to the cache name only once complete, so a
+            // cut-off download is never taken for a cache hit.
+            var partPath = cachePath + ".part";
+            await using (var fileStream = new FileStream(partPath, FileMode.Create, FileAccess.Write, FileShare.None, 8192, true))
+            {
+                await stream.CopyToAsync(fileStream, cts.Token);
+            }
+            File.Move(partPath, cachePath, overwrite: true);
             
             item.CachedPreviewPath = cachePath;
             _logger.Information("CachePreviewAsync: Downloaded and cached for {PackageId}: {Path}", item.PackageId, cachePath);

@@ -19,11 +19,11 @@ public class InstalledToolRepository(AppDbContext context) : IInstalledToolRepos
         context.InstalledTools.AsNoTracking().FirstOrDefaultAsync(x => x.PackageId == packageId, cancellationToken);
 
     /// <summary>
-    /// EF.Functions.Like matches the key as a SQL LIKE pattern, so '%' or '_' in toolKey act as
-    /// wildcards, and with more than one match the first row found is returned, in no set order.
+    /// Matches the whole key exactly, ignoring ASCII case, so '%' and '_' are plain characters.
+    /// With more than one match the first row found is returned, in no set order.
     /// </summary>
     public Task<InstalledTool?> GetByToolKeyAsync(string toolKey, CancellationToken cancellationToken = default) =>
-        context.InstalledTools.AsNoTracking().FirstOrDefaultAsync(x => EF.Functions.Like(x.ToolKey, toolKey), cancellationToken);
+        context.InstalledTools.AsNoTracking().FirstOrDefaultAsync(x => x.ToolKey.ToLower() == toolKey.ToLower(), cancellationToken);
 
     /// <summary>
     /// DisplayName breaks ties between equal SortOrder values so the list order is stable between
@@ -71,11 +71,11 @@ public class InstalledToolRepository(AppDbContext context) : IInstalledToolRepos
     }
 
     /// <summary>
-    /// Uses the same LIKE match as GetByToolKeyAsync, so both agree on which keys count as
+    /// Uses the same exact match as GetByToolKeyAsync, so both agree on which keys count as
     /// installed.
     /// </summary>
     public Task<bool> IsInstalledAsync(string toolKey, CancellationToken cancellationToken = default) =>
-        context.InstalledTools.AnyAsync(x => EF.Functions.Like(x.ToolKey, toolKey), cancellationToken);
+        context.InstalledTools.AnyAsync(x => x.ToolKey.ToLower() == toolKey.ToLower(), cancellationToken);
 
     public Task<int> CountAsync(CancellationToken cancellationToken = default) => context.InstalledTools.CountAsync(cancellationToken);
 

@@ -15,10 +15,10 @@ public class ToolCatalogRepository(AppDbContext context) : IToolCatalogRepositor
         context.CatalogEntries.AsNoTracking().FirstOrDefaultAsync(x => x.Id == id, cancellationToken);
 
     /// <summary>
-    /// Matched with LIKE, as ToolPackageRepository matches package ids, so ASCII case is ignored.
+    /// Matched exactly, ignoring ASCII case, as ToolPackageRepository matches package ids.
     /// </summary>
     public Task<ToolCatalogEntry?> GetByPackageIdAsync(string packageId, CancellationToken cancellationToken = default) =>
-        context.CatalogEntries.AsNoTracking().FirstOrDefaultAsync(x => EF.Functions.Like(x.PackageId, packageId), cancellationToken);
+        context.CatalogEntries.AsNoTracking().FirstOrDefaultAsync(x => x.PackageId.ToLower() == packageId.ToLower(), cancellationToken);
 
     public async Task<IReadOnlyList<ToolCatalogEntry>> GetAllAsync(CancellationToken cancellationToken = default) =>
         await context.CatalogEntries.AsNoTracking().OrderBy(x => x.DisplayName).ToListAsync(cancellationToken);
@@ -113,7 +113,7 @@ public class ToolCatalogRepository(AppDbContext context) : IToolCatalogRepositor
     private async Task StageUpsertAsync(ToolCatalogEntry entry, CancellationToken cancellationToken)
     {
         var existing = context.CatalogEntries.Local.FirstOrDefault(x => string.Equals(x.PackageId, entry.PackageId, StringComparison.OrdinalIgnoreCase))
-            ?? await context.CatalogEntries.FirstOrDefaultAsync(x => EF.Functions.Like(x.PackageId, entry.PackageId), cancellationToken);
+            ?? await context.CatalogEntries.FirstOrDefaultAsync(x => x.PackageId.ToLower() == entry.PackageId.ToLower(), cancellationToken);
         if (existing is null)
         {
             await context.CatalogEntries.AddAsync(entry, cancellationToken);

@@ -53,6 +53,6 @@ public class ToolInstanceRepository(AppDbContext context) : IToolInstanceReposit
     /// </summary>
     public async Task<IReadOnlyList<ToolInstance>> GetByToolKeyAsync(string toolKey, CancellationToken cancellationToken = default) =>
         await context.ToolInstances.AsNoTracking()
-            .Where(i => context.Tools.Any(t => t.Id == i.ToolId && EF.Functions.Like(t.Key, toolKey)))
+            .Where(i => context.Tools.Any(t => t.Id == i.ToolId && t.Key.ToLower() == toolKey.ToLower()))
             .ToListAsync(cancellationToken);
 }

@@ -27,20 +27,18 @@ public class ToolPackageRepository : IToolPackageRepository
 
     public Task<ToolPackage?> GetByPackageIdAsync(string packageId, CancellationToken cancellationToken = default)
     {
-        // EF.Functions.Like matches the id as a pattern, so any '%' or '_' in packageId acts as a
-        // wildcard, and SQLite's LIKE ignores ASCII case by default.
+        // Matches the whole id exactly, ignoring ASCII case, so '%' and '_' are plain characters.
         return _context.ToolPackages
             .AsNoTracking()
-            .FirstOrDefaultAsync(x => EF.Functions.Like(x.PackageId, packageId), cancellationToken);
+            .FirstOrDefaultAsync(x => x.PackageId.ToLower() == packageId.ToLower(), cancellationToken);
     }
 
     public Task<ToolPackage?> GetByToolKeyAsync(string toolKey, CancellationToken cancellationToken = default)
     {
-        // Uses LIKE like the package-id lookup, so tool keys match without regard to ASCII case
-        // and '%' or '_' act as wildcards.
+        // Matches like the package-id lookup: the whole key, without regard to ASCII case.
         return _context.ToolPackages
             .AsNoTracking()
-            .FirstOrDefaultAsync(x => EF.Functions.Like(x.ToolKey, toolKey), cancellationToken);
+            .FirstOrDefaultAsync(x => x.ToolKey.ToLower() == toolKey.ToLower(), cancellationToken);
     }
 
     public async Task<IReadOnlyList<ToolPackage>> GetAllAsync(CancellationToken cancellationToken = default)
@@ -126,9 +124,9 @@ public class ToolPackageRepository : IToolPackageRepository
     public Task<bool> ExistsAsync(string packageId, CancellationToken cancellationToken = default)
     {
         // Runs without AsNoTracking because AnyAsync returns no entities to track, and uses the
-        // same LIKE match as GetByPackageIdAsync.
+        // same exact match as GetByPackageIdAsync.
         return _context.ToolPackages
-            .AnyAsync(x => EF.Functions.Like(x.PackageId, packageId), cancellationToken);
+            .AnyAsync(x => x.PackageId.ToLower() == packageId.ToLower(), cancellationToken);
     }
 
     public Task<int> CountBySourceAsync(ToolSource source, CancellationToken cancellationToken = default)

@@ -85,6 +85,26 @@ public class DataLayerTests
     }
 
     [Fact]
+    public async Task Package_id_and_tool_key_lookups_match_the_whole_id_not_a_pattern()
+    {
+        using var context = new TestDb().NewContext();
+        var packages = new ToolPackageRepository(context);
+        var installed = new InstalledToolRepository(context);
+        var package = new ToolPackage(Guid.NewGuid(), "com.example.cpu-meter", "cpu-meter", "CPU Meter", "", new SemanticVersion(1, 0, 0),
+            new ToolPackageOptions { Source = ToolSource.Community });
+        await packages.AddAsync(package);
+        await installed.AddAsync(new InstalledTool(Guid.NewGuid(), package.Id, "cpu-meter", "CPU Meter", ToolSource.Community, package.Version));
+
+        Assert.Null(await packages.GetByPackageIdAsync("com.example.cpu_meter"));
+        Assert.False(await packages.ExistsAsync("com.example.cpu%"));
+        Assert.Null(await packages.GetByToolKeyAsync("cpu_meter"));
+        Assert.Null(await installed.GetByToolKeyAsync("cpu_meter"));
+        Assert.False(await installed.IsInstalledAsync("cpu%"));
+        Assert.Equal(package.Id, (await packages.GetByPackageIdAsync("COM.example.cpu-meter"))?.Id);
+        Assert.True(await installed.IsInstalledAsync("CPU-meter"));
+    }
+
+    [Fact]
     public async Task Sync_queue_last_attempt_compares_inside_the_query()
     {
         var db = new TestDb();
