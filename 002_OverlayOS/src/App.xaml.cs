@@ -102,6 +102,8 @@ public partial class App : System.Windows.Application
 
     private void CheckForAppUpdate()
     {
+        // Read here, on the UI thread: DataContext can't be read from a pool thread.
+        var shell = _shellWindow?.DataContext as ShellViewModel;
         _ = Task.Run(async () =>
         {
             try
@@ -109,7 +111,6 @@ public partial class App : System.Windows.Application
                 // Waits so the update check does not compete with startup work.
                 await Task.Delay(TimeSpan.FromSeconds(5));
 
-                var shell = _shellWindow?.DataContext as ShellViewModel;
                 if (shell is not null)
                 {
                     await shell.CheckForUpdateAsync();
@@ -157,7 +158,8 @@ public partial class App : System.Windows.Application
             using var scope = CorrelationContext.BeginScope("restore-tools-startup");
             // Requires InitializeShell to have run first. The restore runs through the service
             // registered there, the one every page was handed.
-            if (ServiceLocator.ToolWindowService is ToolWindowService toolWindowService)
+            // The Settings page's "Restore tools on startup" toggle is honoured here.
+            if (ServiceLocator.ToolWindowService is ToolWindowService toolWindowService && SettingsViewModel.Instance.RestoreToolsOnStartup)
                 toolWindowService.RestoreTools();
         });
     }

@@ -20,6 +20,7 @@ using OverlayOS.Infrastructure.Workshop;
 using OverlayOS.Logging;
 using OverlayOS.Observability;
 using OverlayOS.Services;
+using OverlayOS.ViewModels;
 using Serilog;
 
 namespace OverlayOS;
@@ -242,7 +243,8 @@ public sealed class ServiceLocator : IDisposable
                 new SerilogLoggerAdapter<WorkshopSyncService>(),
                 new StoreSyncOptions
                 {
-                    EnableSync = config.EnableSync,
+                    // On only when appsettings.json and the Settings page both allow it.
+                    EnableSync = config.EnableSync && SettingsViewModel.Instance.EnableSync,
                     CatalogApiUrl = config.WorkshopApiUrl,
                     Timeout = TimeSpan.FromSeconds(config.WorkshopTimeoutSeconds)
                 });
@@ -317,7 +319,7 @@ public sealed class ServiceLocator : IDisposable
                 {
                     UpdateCheckUrl = config.UpdateCheckUrl,
                     DownloadPageUrl = config.DownloadPageUrl,
-                    Enabled = config.EnableAutoUpdateCheck,
+                    Enabled = config.EnableAutoUpdateCheck && SettingsViewModel.Instance.AutoCheckUpdates,
                 });
         });
     }

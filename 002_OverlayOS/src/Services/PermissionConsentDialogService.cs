@@ -21,10 +21,12 @@ public static class PermissionConsentDialogService
         {
             var viewModel = new PermissionConsentDialogViewModel();
             viewModel.Initialize(packageId, toolName, requestedPermissions, signerInfo);
+            // WPF refuses an owner that has never been shown, and the shell starts hidden.
+            var shell = System.Windows.Application.Current.MainWindow;
             var dialog = new PermissionConsentDialog
             {
                 DataContext = viewModel,
-                Owner = System.Windows.Application.Current.MainWindow
+                Owner = shell is { IsVisible: true } ? shell : null
             };
             viewModel.RequestClose += (_, _) => dialog.Close();
             dialog.ShowDialog();

@@ -30,14 +30,16 @@ public sealed record ToastMessage(string Message, ToastType Type);
 
 /// <summary>
 /// Shows short, non-modal messages in the shell window (see ShellWindow.BindToastHost); each
-/// disappears after a few seconds.
+/// disappears after a few seconds. Every instance shows its toasts in the one shared list.
 /// </summary>
 public sealed class ToastNotificationService(Dispatcher dispatcher) : IUserNotificationService
 {
     private static readonly TimeSpan DisplayTime = TimeSpan.FromSeconds(4);
 
-    /// <summary>Gets the toasts on show.</summary>
-    public ObservableCollection<ToastMessage> Toasts { get; } = new();
+    private static readonly ObservableCollection<ToastMessage> SharedToasts = new();
+
+    /// <summary>Gets the toasts on show, shared by every instance.</summary>
+    public ObservableCollection<ToastMessage> Toasts => SharedToasts;
 
     /// <summary>Shows a toast; callable from any thread.</summary>
     public void Show(string message, ToastType type)

@@ -27,6 +27,10 @@ public partial class ShellViewModel : ObservableObject
     [ObservableProperty]
     private string _currentPageKey = string.Empty;
 
+    /// <summary>Gets the newer version found and its download link, kept for the session; null until one is found.</summary>
+    [ObservableProperty]
+    private string? _updateNotice;
+
     public ShellViewModel(DiagnosticsExportService diagnostics, IUserNotificationService notifications, IAppUpdateService appUpdateService)
     {
         _diagnostics = diagnostics;
@@ -93,6 +97,7 @@ public partial class ShellViewModel : ObservableObject
             var result = await _appUpdateService.CheckForUpdateAsync();
             if (result.UpdateAvailable)
             {
+                UpdateNotice = $"Version {result.LatestVersion} is available: {result.DownloadUrl}";
                 _notifications.ShowInfo($"Version {result.LatestVersion} is available: {result.DownloadUrl}", "Update available");
             }
             else if (result.ErrorMessage is not null)
