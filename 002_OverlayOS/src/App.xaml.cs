@@ -168,10 +168,6 @@ public partial class App : System.Windows.Application
     {
         TelemetryEventSource.Log.AppShutdown();
 
-        // Tool states are saved before logging shuts down, so save failures can still be logged.
-        if (ServiceLocator.ToolWindowService is ToolWindowService tws)
-            tws.SaveAllToolStates();
-
         MemoryMonitor.Instance.TakeSnapshot("AppShutdown");
         MemoryMonitor.Instance.CheckForLeaks(100);
 
