@@ -1,5 +1,6 @@
 using Serilog;
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Threading;
@@ -34,8 +35,9 @@ namespace OverlayOS.Services
         // Map tool key → DB instance Id for position save/restore
         private readonly Dictionary<string, Guid> _toolInstanceIds;
 
-        // Debounce timers for position saves — max one DB write per 500ms per tool
-        private readonly Dictionary<string, Timer> _savePendingTimers;
+        // Debounce timers for position saves — max one DB write per 500ms per tool. Concurrent,
+        // because each timer removes its own entry from a pool thread.
+        private readonly ConcurrentDictionary<string, Timer> _savePendingTimers;
 
         private IShellWindowService ShellWindowService { get; }
 
@@ -54,7 +56,7 @@ namespace OverlayOS.Services
             // three maps.
             _runningTools = new Dictionary<string, Window>(StringComparer.OrdinalIgnoreCase);
             _toolInstanceIds = new Dictionary<string, Guid>(StringComparer.OrdinalIgnoreCase);
-            _savePendingTimers = new Dictionary<string, Timer>(StringComparer.OrdinalIgnoreCase);
+            _savePendingTimers = new ConcurrentDictionary<string, Timer>(StringComparer.OrdinalIgnoreCase);
         }
 
         public bool AreToolsVisible => _areToolsVisible;
@@ -474,7 +476,7 @@ namespace OverlayOS.Services
                 if (_savePendingTimers.TryGetValue(toolKey, out var pending))
                 {
                     pending.Dispose();
-                    _savePendingTimers.Remove(toolKey);
+                    _savePendingTimers.TryRemove(toolKey, out _);
                 }
 
                 ToolClosed?.Invoke(this, toolKey);
@@ -506,11 +508,14 @@ namespace OverlayOS.Services
 
             // One-shot timer: due in 500 ms, and a period of Timeout.Infinite means it never
             // repeats.
-            _savePendingTimers[toolKey] = new Timer(_ =>
+            Timer? timer = null;
+            timer = new Timer(_ =>
             {
-                _savePendingTimers.Remove(toolKey);
+                // Removes only this timer's own entry, so a newer timer set meanwhile stays.
+                _savePendingTimers.TryRemove(new KeyValuePair<string, Timer>(toolKey, timer!));
                 UpdateToolPositionAsync(instanceId, left, top, width, height);
             }, null, 500, Timeout.Infinite);
+            _savePendingTimers[toolKey] = timer;
         }
 
         private void PersistToolInstanceAsync(string toolKey, Window window,
@@ -556,7 +561,15 @@ namespace OverlayOS.Services
                     await context.ToolInstances.AddAsync(toolInstance);
                     await context.SaveChangesAsync();
 
-                    _toolInstanceIds[toolKey] = toolInstance.Id;
+                    // The Id is handed over on the UI thread, which owns the maps. A window closed
+                    // while its row was written had no Id to delete, so the row goes here instead.
+                    await System.Windows.Application.Current.Dispatcher.InvokeAsync(() =>
+                    {
+                        if (_runningTools.TryGetValue(toolKey, out var open) && ReferenceEquals(open, window))
+                            _toolInstanceIds[toolKey] = toolInstance.Id;
+                        else if (!_isExiting)
+                            DeleteToolInstanceAsync(toolInstance.Id);
+                    });
                     Log.Debug("Persisted tool instance {InstanceId} for {ToolKey}", toolInstance.Id, toolKey);
                 }
                 catch (Exception ex)
