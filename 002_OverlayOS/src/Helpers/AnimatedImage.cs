@@ -85,10 +85,11 @@ public class AnimatedImage : MediaElement
             // below.
             var pendingPath = _pendingPath;
             // Background priority lets higher-priority dispatcher work queued during loading run
-            // before the load.
+            // before the load. A source changed or cleared in the meantime has loaded itself.
             Dispatcher.BeginInvoke(new Action(() =>
             {
-                LoadMedia(pendingPath);
+                if (pendingPath == GifSource)
+                    LoadMedia(pendingPath);
             }), System.Windows.Threading.DispatcherPriority.Background);
             _pendingPath = null;
         }
@@ -250,6 +251,8 @@ public class AnimatedImage : MediaElement
             // Clear source first
             Source = null;
             _currentPath = null;
+            // A path still waiting for Loaded is dropped too, so it can't outlive a newer source.
+            _pendingPath = null;
 
             // A null or empty path leaves the element stopped and empty.
             if (string.IsNullOrEmpty(path))
@@ -274,11 +277,12 @@ public class AnimatedImage : MediaElement
                 _currentPath = path;
                 
                 // Source is set on a later dispatcher turn at Loaded priority. Until then Source
-                // stays null.
+                // stays null, and a load that a newer path, a clear or Unloaded replaced is dropped.
                 Dispatcher.BeginInvoke(new Action(() =>
                 {
                     try
                     {
+                        if (_currentPath != path) return;
                         Source = new Uri(path, UriKind.Absolute);
                         // In Manual mode a new Source opens only once Play or Pause asks for it.
                         Pause();
@@ -308,11 +312,13 @@ public class AnimatedImage : MediaElement
 
             _currentPath = path;
 
-            // Defer media load to next dispatcher cycle to ensure COM objects are ready
+            // Defer media load to next dispatcher cycle to ensure COM objects are ready. A load that
+            // a newer path, a clear or Unloaded replaced in the meantime is dropped.
             Dispatcher.BeginInvoke(new Action(() =>
             {
                 try
                 {
+                    if (_currentPath != path) return;
                     // UriKind.Absolute needs a rooted path. A relative path throws here and is
                     // swallowed, leaving Source null.
                     var uri = new Uri(path, UriKind.Absolute);
