@@ -183,9 +183,11 @@ public partial class ToolLibraryViewModel : ObservableObject
                     HasTools = _allTools.Count > 0;
                     _logger.Information("Loaded {Count} tools from Community folder", _allTools.Count);
 
-                    if (_allTools.Count > 0 && SelectedTool == null)
+                    // A reload replaces every item, so the selection moves to the new item of the same
+                    // package, or to the first tool when that package is gone.
+                    if (_allTools.Count > 0)
                     {
-                        SelectTool(_allTools[0]);
+                        SelectTool(_allTools.FirstOrDefault(t => t.PackageId == SelectedTool?.PackageId) ?? _allTools[0]);
                     }
                 });
             });
@@ -553,9 +555,10 @@ public partial class ToolLibraryViewModel : ObservableObject
                 }
             }
 
-            if (item.PreviewImagePath == null && item.AnimatedPreviewPath == null)
+            // A video-only preview decodes to no image, so it gets the default icon as well.
+            if (item.PreviewImageSource == null)
             {
-                _logger.Debug("No preview found for {ToolKey}, using default tool icon", item.ToolKey);
+                _logger.Debug("No preview image for {ToolKey}, using default tool icon", item.ToolKey);
                 try
                 {
                     var defaultIcon = new BitmapImage(new Uri("pack://application:,,,/Assets/default-tool-48.png"));

@@ -668,8 +668,8 @@ public partial class ToolWorkshopViewModel : ObservableObject
 
             var entries = await _catalogRepository.GetAllAsync(cancellationToken);
 
-            // The list is rebuilt from new item objects. Selectedtool and any item captured by a
-            // running command keep pointing at objects from the previous load.
+            // The list is rebuilt from new item objects. Selectedtool moves to the new item of its
+            // package below; an item captured by a running command keeps its old object.
             _alltools.Clear();
 
             // Sorted with the default culture-aware string comparison on DisplayName.
@@ -719,6 +719,12 @@ public partial class ToolWorkshopViewModel : ObservableObject
             await ApplyUpdateStateAsync(cancellationToken);
             TotalCount = _alltools.Count;
             InstalledCount = _alltools.Count(w => w.IsInstalled);
+            // With its package gone the selection is cleared, and ApplyFilters selects the first.
+            var reselected = _alltools.FirstOrDefault(t => t.PackageId == Selectedtool?.PackageId);
+            if (reselected != null)
+                await SelectToolAsync(reselected);
+            else
+                Selectedtool = null;
             ApplyFilters();
             _logger.Information("Loaded {Count} tools in workshop ({Installed} installed)", TotalCount, InstalledCount);
         }
