@@ -62,6 +62,11 @@ public sealed class ServiceLocator : IDisposable
     private readonly Lazy<IAssetStorageService> _assetStorageService;
     private readonly MinioStorageOptions _minioOptions;
     private readonly Lazy<IAppUpdateService> _appUpdateService;
+    // The clients the factories below create, released in Dispose.
+    private HttpClient? _downloadHttpClient;
+    private HttpClient? _workshopHttpClient;
+    private HttpClient? _updateHttpClient;
+    private IMinioClient? _storageClient;
     private bool _disposed;
 
     private static readonly object Lock = new object();
@@ -192,7 +197,7 @@ public sealed class ServiceLocator : IDisposable
         // for the installer's use.
         _toolPackageInstaller = new Lazy<IToolPackageInstaller>(() =>
         {
-            var downloader = new ToolPackageDownloader(new SerilogLoggerAdapter<ToolPackageDownloader>(), null);
+            var downloader = new ToolPackageDownloader(new SerilogLoggerAdapter<ToolPackageDownloader>(), _downloadHttpClient = new HttpClient());
             var recoveryService = new OrphanedToolRecoveryService(
                 ToolPackageRepository,
                 InstalledToolRepository,
@@ -234,6 +239,7 @@ public sealed class ServiceLocator : IDisposable
             // options Timeout. For example, 30 gives 30 seconds to each. One client is created per
             // locator and reused for all catalog syncs.
             var httpClient = new HttpClient { Timeout = TimeSpan.FromSeconds(config.WorkshopTimeoutSeconds) };
+            _workshopHttpClient = httpClient;
             return new WorkshopSyncService(
                 ToolCatalogRepository,
                 InstalledToolRepository,
@@ -305,6 +311,7 @@ public sealed class ServiceLocator : IDisposable
                 .WithCredentials(_minioOptions.AccessKey, _minioOptions.SecretKey)
                 .WithSSL(_minioOptions.UseSSL)
                 .Build();
+            _storageClient = client;
             return new MinioAssetStorageService(client, _minioOptions, new SerilogLoggerAdapter<MinioAssetStorageService>());
         });
 
@@ -312,6 +319,7 @@ public sealed class ServiceLocator : IDisposable
         {
             // This timeout is fixed at 15 seconds and does not come from configuration.
             var httpClient = new System.Net.Http.HttpClient { Timeout = TimeSpan.FromSeconds(15) };
+            _updateHttpClient = httpClient;
             return new AppUpdateService(
                 httpClient,
                 new SerilogLoggerAdapter<AppUpdateService>(),
@@ -618,6 +626,11 @@ public sealed class ServiceLocator : IDisposable
         // dispose.
         if (_dbContext.IsValueCreated)
             _dbContext.Value.Dispose();
+
+        _downloadHttpClient?.Dispose();
+        _workshopHttpClient?.Dispose();
+        _updateHttpClient?.Dispose();
+        _storageClient?.Dispose();
 
         _disposed = true;
     }

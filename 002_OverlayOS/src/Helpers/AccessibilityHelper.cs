@@ -75,15 +75,21 @@ public static class AccessibilityHelper
 
     public static bool IsHighContrastEnabled => SystemParameters.HighContrast;
 
-    public static void RegisterForHighContrastChanges(Action<bool> callback)
+    /// <summary>
+    /// The returned action removes the callback again; call it when the registering window
+    /// closes, or the static event keeps the callback alive.
+    /// </summary>
+    public static Action RegisterForHighContrastChanges(Action<bool> callback)
     {
-        SystemParameters.StaticPropertyChanged += (s, e) =>
+        System.ComponentModel.PropertyChangedEventHandler handler = (s, e) =>
         {
             if (e.PropertyName == "HighContrast")
             {
                 callback(SystemParameters.HighContrast);
             }
         };
+        SystemParameters.StaticPropertyChanged += handler;
+        return () => SystemParameters.StaticPropertyChanged -= handler;
     }
 
     /// <summary>

@@ -95,12 +95,13 @@ public sealed class UiResponsivenessMonitor : IDisposable
         var elapsed = DateTimeOffset.UtcNow - lastBeat;
         if (elapsed.TotalMilliseconds > FreezeThresholdMs)
         {
-            // Elapsed handlers can overlap on pool threads.
-            Interlocked.Increment(ref _frozenCount);
+            // Elapsed handlers can overlap on pool threads, so each logs the count its own
+            // increment returned.
+            var frozenCount = Interlocked.Increment(ref _frozenCount);
             _logger.Warning(
                 "UI thread frozen for {ElapsedMs}ms (freeze #{Count})",
                 (int)elapsed.TotalMilliseconds,
-                _frozenCount);
+                frozenCount);
 
             TelemetryEventSource.Log.SlowOperation(
                 "UIFreeze",

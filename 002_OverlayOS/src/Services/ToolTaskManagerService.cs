@@ -96,7 +96,7 @@ public sealed class ToolTaskManagerService : IDisposable
         // list as it was. Only a warning is logged.
         try
         {
-            var process = Process.GetCurrentProcess();
+            using var process = Process.GetCurrentProcess();
             // This is the working set of the whole app process, not of any single tool.
             TotalMemoryBytes = process.WorkingSet64;
 

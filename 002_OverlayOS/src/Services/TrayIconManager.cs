@@ -45,6 +45,8 @@ public sealed class TrayIconManager : ITrayIconManager, IDisposable
             // The icon is hidden first so it leaves the notification area before its handle is
             // released.
             _trayIcon.Visible = false;
+            // The icon does not own its menu, so the menu and its items are disposed here.
+            _trayIcon.ContextMenuStrip?.Dispose();
             _trayIcon.Dispose();
             _trayIcon = null;
         }

@@ -150,6 +150,10 @@ public partial class CommunityToolWindow : ToolWindowBase
             toolContentHost.Child = null;
             _toolInstance?.OnDispose();
             _toolInstance = null;
+            // The reload makes a new context, so the old one is unloaded as closing does.
+            if (_loadContext != null && _loadContext.IsCollectible)
+                _loadContext.Unload();
+            _loadContext = null;
         }
         catch (Exception ex)
         {

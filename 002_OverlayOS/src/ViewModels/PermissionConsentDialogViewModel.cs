@@ -54,8 +54,10 @@ public partial class PermissionConsentDialogViewModel : ObservableObject
         SignerName = signerInfo?.CommonName;
         SignerOrganization = signerInfo?.Organization;
         
-        // Clearing first keeps the list from growing when the dialog is initialized again.
+        // Clearing first keeps the list from growing, and the high-risk flag from carrying over,
+        // when the dialog is initialized again.
         Permissions.Clear();
+        HasHighRiskPermissions = false;
         
         foreach (var permission in Enum.GetValues<ToolPermission>())
         {

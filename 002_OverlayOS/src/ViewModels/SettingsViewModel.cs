@@ -75,11 +75,14 @@ public partial class SettingsViewModel : ObservableObject
                 EnableSync = EnableSync,
                 ShowNotifications = ShowNotifications,
             };
-            // If writing fails, the exception is dropped, so the property keeps its new value
-            // while the file keeps the old one.
+            // If writing fails, the property keeps its new value while the file keeps the old one,
+            // and the failure is logged.
             File.WriteAllText(SettingsPath, JsonSerializer.Serialize(data, JsonOptions));
         }
-        catch { }
+        catch (Exception ex)
+        {
+            Serilog.Log.Warning(ex, "Failed to save settings to {Path}", SettingsPath);
+        }
     }
 
     // ── All settings ─────────────────────────────────────────────────────────
