@@ -68,9 +68,9 @@ public class ToolPackage
     public int DefaultHeight { get; private set; }
 
     /// <summary>
-    /// Gets the minimum app version required.
+    /// Gets the minimum app version required, or null when the package names none.
     /// </summary>
-    public SemanticVersion MinAppVersion { get; private set; } = null!;
+    public SemanticVersion? MinAppVersion { get; private set; }
 
     /// <summary>
     /// Gets the tags for search/filtering.
@@ -180,9 +180,8 @@ public class ToolPackage
         // 0 still yields a usable width of 300.
         DefaultWidth = options.DefaultWidth > 0 ? options.DefaultWidth : 300;
         DefaultHeight = options.DefaultHeight > 0 ? options.DefaultHeight : 200;
-        // The null-forgiving operator only silences the compiler; when the options leave
-        // MinAppVersion unset, the property holds null.
-        MinAppVersion = options.MinAppVersion!;
+        // Options that leave MinAppVersion unset give a package with no minimum (null).
+        MinAppVersion = options.MinAppVersion;
         // Tags passed here are kept as given, without the trimming and lower-casing that SetTags
         // applies.
         Tags = options.Tags ?? Array.Empty<string>();
@@ -226,12 +225,12 @@ public class ToolPackage
             InstallPath = options.InstallPath
         };
 
-        // The package id is derived from the raw key, so "clock" becomes "com.overlayos.clock";
-        // surrounding whitespace or capitals in the key are trimmed and lower-cased by the
-        // constructor. Built-in packages always start at version 1.0.0 with a new random id.
+        // The package id is derived from the trimmed key, so " clock" becomes "com.overlayos.clock";
+        // capitals in the key are lower-cased by the constructor. Built-in packages always start
+        // at version 1.0.0 with a new random id.
         return new ToolPackage(
             Guid.NewGuid(),
-            $"com.overlayos.{toolKey}",
+            $"com.overlayos.{toolKey?.Trim()}",
             toolKey,
             displayName,
             description,
