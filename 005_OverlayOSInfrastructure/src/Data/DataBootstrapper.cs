@@ -1,4 +1,9 @@
 using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Metadata;
+using Microsoft.EntityFrameworkCore.Migrations;
+using Microsoft.EntityFrameworkCore.Migrations.Operations;
+using Microsoft.EntityFrameworkCore.Storage;
 
 namespace OverlayOS.Infrastructure.Data;
 
@@ -61,7 +66,7 @@ public class DataBootstrapper
             }
         }
 
-        // Closed again, or EnsureDeleted below would leave this connection on the old file.
+        // Closed again; the commands below open and close the connection themselves.
         context.Database.CloseConnection();
 
         // Get the model to see what tables should exist
@@ -90,15 +95,21 @@ public class DataBootstrapper
             return;
         }
 
-        // A single missing table triggers a full drop and rebuild, so every existing row in every
-        // table is lost.
-        Serilog.Log.Warning("Missing database tables detected: {Tables}. Recreating database schema", string.Join(", ", missingTables));
+        // Only the missing tables and their indexes are created, so the rows in every other table
+        // stay.
+        Serilog.Log.Warning("Missing database tables detected: {Tables}. Creating them", string.Join(", ", missingTables));
 
-        // Delete and recreate database to ensure all tables exist
-        context.Database.EnsureDeleted();
-        context.Database.EnsureCreated();
+        // The same operations EnsureCreated runs for a new database, kept to the missing tables.
+        var designModel = context.GetService<IDesignTimeModel>().Model;
+        var operations = context.GetService<IMigrationsModelDiffer>()
+            .GetDifferences(null, designModel.GetRelationalModel())
+            .Where(op => (op is CreateTableOperation table && missingTables.Contains(table.Name))
+                || (op is CreateIndexOperation index && missingTables.Contains(index.Table)))
+            .ToList();
+        var commands = context.GetService<IMigrationsSqlGenerator>().Generate(operations, designModel);
+        context.GetService<IMigrationCommandExecutor>().ExecuteNonQuery(commands, context.GetService<IRelationalConnection>());
 
-        Serilog.Log.Information("Database recreated with all tables: {Tables}", string.Join(", ", model.GetEntityTypes().Where(e => !e.IsOwned()).Select(e => e.GetTableName()).Where(t => t != null)));
+        Serilog.Log.Information("Database tables created: {Tables}", string.Join(", ", missingTables));
     }
 
 }

@@ -124,9 +124,15 @@ public class DataLayerTests
     }
 
     [Fact]
-    public void Bootstrapper_rebuilds_a_database_missing_a_table()
+    public void Bootstrapper_creates_a_missing_table_and_keeps_the_rows_of_the_others()
     {
         var db = new TestDb();
+        using (var before = db.NewContext())
+        {
+            before.Tools.Add(new Tool(Guid.NewGuid(), "clock", "Clock", isInstalled: true));
+            before.SaveChanges();
+        }
+
         using (var connection = new SqliteConnection($"Data Source={db.Path}"))
         {
             connection.Open();
@@ -152,5 +158,6 @@ public class DataLayerTests
 
         Assert.Subset(tables, expected);
         Assert.Contains("Layouts", tables);
+        Assert.Equal("clock", Assert.Single(context.Tools).Key);
     }
 }
