@@ -171,6 +171,11 @@ public class ToolPackageUninstaller : IToolPackageUninstaller
             }
 
             // Phase 4: the records go, so the tool shows as not installed and can be installed again.
+            if (options.RemoveInstancesImmediately && instances is not null)
+            {
+                foreach (var instance in instances)
+                    await _toolInstanceRepository.DeleteAsync(instance, cancellationToken);
+            }
             await _installedToolRepository.RemoveAsync(installedTool.Id, cancellationToken);
             await _packageRepository.RemoveAsync(package.Id, cancellationToken);
             await _unitOfWork.SaveChangesAsync(cancellationToken);

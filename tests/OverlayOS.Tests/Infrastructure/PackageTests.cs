@@ -127,7 +127,7 @@ public class PackageTests
     }
 
     [Fact]
-    public async Task Recovery_records_an_orphaned_folder_once_and_it_then_uninstalls()
+    public async Task Recovery_records_an_orphaned_folder_once_and_it_then_uninstalls_with_its_window_rows()
     {
         var services = new TestPackages();
         var key = TestPackages.NewKey("orphan");
@@ -142,8 +142,15 @@ public class PackageTests
         Assert.Equal(folder, recovered!.InstallPath);
         Assert.Equal(ToolSource.Local, recovered.Source);
 
-        Assert.True((await services.Uninstaller.UninstallByPackageIdAsync($"com.test.{key}")).IsSuccess);
+        // Uninstalled as the Marketplace does, with a window row left for the tool.
+        var layout = new Layout(Guid.NewGuid(), "Default", isDefault: true);
+        var tool = new Tool(Guid.NewGuid(), key, key, isInstalled: true);
+        services.Context.AddRange(layout, tool, new ToolInstance(Guid.NewGuid(), tool.Id, layout.Id, new ToolPosition(0, 0), new ToolSize(100, 100)));
+        await services.Context.SaveChangesAsync();
+        var options = new ToolUninstallOptions { RemoveInstancesImmediately = true, PreserveUserData = false };
+        Assert.True((await services.Uninstaller.UninstallByPackageIdAsync($"com.test.{key}", options)).IsSuccess);
         Assert.False(Directory.Exists(folder));
         Assert.Null(await services.InstalledTools.GetByToolKeyAsync(key));
+        Assert.Empty(await services.Instances.GetByToolKeyAsync(key));
     }
 }
