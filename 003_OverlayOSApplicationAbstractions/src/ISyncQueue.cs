@@ -12,5 +12,9 @@ namespace OverlayOS.Application.Abstractions
         /// Callers must handle a list shorter than maxItems, including an empty one.
         /// </summary>
         Task<IReadOnlyList<SyncQueueItem>> DequeueBatchAsync(int maxItems, CancellationToken cancellationToken = default);
+        /// <summary>
+        /// Takes a processed item off the queue; the removal is saved with the next SaveChangesAsync.
+        /// </summary>
+        Task RemoveAsync(SyncQueueItem item, CancellationToken cancellationToken = default);
     }
 }

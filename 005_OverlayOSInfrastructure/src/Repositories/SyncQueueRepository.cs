@@ -22,4 +22,13 @@ public class SyncQueueRepository(AppDbContext context) : ISyncQueue
             .ThenBy(x => x.AttemptCount)
             .Take(maxItems)
             .ToList();
+
+    /// <summary>
+    /// Staged only, like EnqueueAsync.
+    /// </summary>
+    public Task RemoveAsync(SyncQueueItem item, CancellationToken cancellationToken = default)
+    {
+        context.SyncQueue.Remove(item);
+        return Task.CompletedTask;
+    }
 }

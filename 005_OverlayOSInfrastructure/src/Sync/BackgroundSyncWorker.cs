@@ -182,6 +182,7 @@ public sealed class BackgroundSyncWorker : IDisposable, ISyncStatusProvider
                 if (processed)
                 {
                     processedCount++;
+                    await SyncQueue.RemoveAsync(item, cancellationToken);
                 }
                 else
                 {
@@ -201,8 +202,8 @@ public sealed class BackgroundSyncWorker : IDisposable, ISyncStatusProvider
                 }
             }
 
-            // Attempt marks are saved once per batch; if this save throws, every mark from the
-            // batch is lost.
+            // Attempt marks and removals are saved once per batch; if this save throws, every mark
+            // and removal from the batch is lost.
             await UnitOfWork.SaveChangesAsync(cancellationToken);
 
             Logger.LogInformation(
@@ -252,9 +253,9 @@ public sealed class BackgroundSyncWorker : IDisposable, ISyncStatusProvider
             if (isSyncing.HasValue) IsSyncingValue = isSyncing.Value;
             if (lastSyncUtc.HasValue) LastSyncUtcValue = lastSyncUtc.Value;
             if (pendingCount.HasValue) PendingCountValue = pendingCount.Value;
-            // A null lastError leaves the previous message in place, so a success after a failure
-            // still shows the old error.
-            if (lastError is not null) LastErrorMessageValue = lastError;
+            // A null lastError leaves the previous message in place, except for a finished batch
+            // (one with a sync time), whose null clears the error of an earlier batch.
+            if (lastError is not null || lastSyncUtc.HasValue) LastErrorMessageValue = lastError;
         }
 
         // The event is raised outside the lock, and its handlers run on the worker's thread.
