@@ -63,8 +63,9 @@ public sealed class MemoryCacheService : ICacheService, IDisposable
         // Remove expired entry lazily
         if (entry?.IsExpired == true)
         {
-            // Lazy removal, so the timer is not the only thing that clears expired entries.
-            _cache.TryRemove(key, out _);
+            // Lazy removal, so the timer is not the only thing that clears expired entries. Only
+            // this expired entry goes; a fresh value stored under the key meanwhile stays.
+            _cache.TryRemove(new KeyValuePair<string, CacheEntry>(key, entry));
         }
 
         return null;
@@ -203,16 +204,16 @@ public sealed class MemoryCacheService : ICacheService, IDisposable
             return;
         }
 
-        // Simple LRU eviction - remove least recently accessed
+        // Simple LRU eviction - remove least recently accessed. Each pair is removed only while
+        // it still holds the entry that was picked, so a value replaced meanwhile stays.
         var toEvict = _cache
             .OrderBy(x => x.Value.LastAccessed)
             .Take(_cache.Count / 4) // Remove 25% of entries
-            .Select(x => x.Key)
             .ToList();
 
-        foreach (var key in toEvict)
+        foreach (var pair in toEvict)
         {
-            if (_cache.TryRemove(key, out _))
+            if (_cache.TryRemove(pair))
             {
                 Interlocked.Increment(ref _evictions);
             }
@@ -231,14 +232,14 @@ public sealed class MemoryCacheService : ICacheService, IDisposable
             return;
         }
 
+        // Pairs, not keys, so an entry replaced by a fresh value after this listing stays.
         var expiredKeys = _cache
             .Where(x => x.Value.IsExpired)
-            .Select(x => x.Key)
             .ToList();
 
-        foreach (var key in expiredKeys)
+        foreach (var pair in expiredKeys)
         {
-            _cache.TryRemove(key, out _);
+            _cache.TryRemove(pair);
         }
 
         if (expiredKeys.Count > 0)
