@@ -96,7 +96,8 @@ public sealed class AppUpdateService : IAppUpdateService
             UpdateAvailable?.Invoke(this, result);
             return result;
         }
-        catch (OperationCanceledException)
+        // Only the caller's cancel means "no update"; an HTTP timeout is a failure like the rest.
+        catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
         {
             return AppUpdateCheckResult.NoUpdate(currentVersion);
         }

@@ -81,7 +81,12 @@ public class WorkshopSyncService : IWorkshopSyncService
             }
         }
 
-        _isSyncing = true;
+        // Claimed atomically: a second call that passed the check above while this one awaited
+        // the last sync time stops here.
+        if (Interlocked.Exchange(ref _isSyncing, true))
+        {
+            return StoreSyncResult.Failure("Sync already in progress.");
+        }
         SyncStatusChanged?.Invoke(this, true);
         var stopwatch = Stopwatch.StartNew();
 
@@ -90,7 +95,7 @@ public class WorkshopSyncService : IWorkshopSyncService
             _logger.LogInformation("Starting catalog sync from {Url}", _options.CatalogApiUrl);
 
             // Fetch catalog from API
-            var response = await _httpClient.GetAsync(_options.CatalogApiUrl, cancellationToken);
+            using var response = await _httpClient.GetAsync(_options.CatalogApiUrl, cancellationToken);
             
             if (!response.IsSuccessStatusCode)
             {
@@ -155,6 +160,11 @@ public class WorkshopSyncService : IWorkshopSyncService
                 added, updated, removed, stopwatch.ElapsedMilliseconds);
 
             return StoreSyncResult.Success(added, updated, removed, stopwatch.Elapsed);
+        }
+        catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
+        {
+            // The caller cancelled: that is passed on, not reported as a timeout.
+            throw;
         }
         catch (TaskCanceledException ex)
         {
@@ -304,6 +314,11 @@ public class WorkshopSyncService : IWorkshopSyncService
                     ToolPackageDownloader.CleanupDownload(downloadedPath);
                 }
             }
+        }
+        catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
+        {
+            // The caller cancelled: that is passed on, not reported as a failed update.
+            throw;
         }
         catch (Exception ex)
         {
