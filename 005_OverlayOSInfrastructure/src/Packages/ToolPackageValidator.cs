@@ -156,8 +156,7 @@ public class ToolPackageValidator : IToolPackageValidator
         try
         {
             // Trailing commas and comments are accepted, so hand-edited manifests parse. A root
-            // that is not an object makes TryGetProperty throw InvalidOperationException, which
-            // this method does not catch.
+            // that is not an object is refused below, before any property is read.
             using var doc = System.Text.Json.JsonDocument.Parse(manifestJson, new System.Text.Json.JsonDocumentOptions
             {
                 AllowTrailingCommas = true,
@@ -165,6 +164,10 @@ public class ToolPackageValidator : IToolPackageValidator
             });
 
             var root = doc.RootElement;
+            if (root.ValueKind != System.Text.Json.JsonValueKind.Object)
+            {
+                return ToolPackageValidationResult.Invalid("Manifest must be a JSON object.");
+            }
 
             // Check required fields
             foreach (var field in RequiredManifestFields)

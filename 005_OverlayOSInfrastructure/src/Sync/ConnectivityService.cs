@@ -90,7 +90,8 @@ public sealed class ConnectivityService : IDisposable
             }
             return false;
         }
-        catch
+        // A cancel is passed on to the caller, not reported as offline.
+        catch (Exception ex) when (ex is not OperationCanceledException)
         {
             return false;
         }
