@@ -466,6 +466,13 @@ public partial class ToolWorkshopViewModel : ObservableObject
         if (item == null || !item.IsInstalled)
             return;
 
+        // As in the Library, a tool whose window is open is not uninstalled.
+        if (IsToolRunningForPackage(item.PackageId))
+        {
+            _notificationService.ShowInfo($"Please close all {item.Name} tool windows before uninstalling.", "Cannot Uninstall");
+            return;
+        }
+
         try
         {
             _logger.Information("Uninstalling tool from marketplace: {PackageId}", item.PackageId);
