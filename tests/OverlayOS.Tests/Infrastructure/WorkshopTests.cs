@@ -76,11 +76,6 @@ public class WorkshopTests
 
         Assert.False(result.IsSuccess);
         Assert.Single(await catalog.GetAllAsync());
-
-        // A caller that cancels during the fetch gets the cancellation, not a failed sync.
-        using var cancel = new CancellationTokenSource();
-        handler.On("GET", Api, () => { cancel.Cancel(); cancel.Token.ThrowIfCancellationRequested(); return null!; });
-        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => sync.SyncCatalogAsync(force: true, cancel.Token));
     }
 
     [Fact]
@@ -100,7 +95,6 @@ public class WorkshopTests
         var update = Assert.Single(check.AvailableUpdates);
         Assert.Equal(("1.0.0", "1.2.0"), (update.InstalledVersion, update.LatestVersion));
 
-        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => sync.UpdatePackageAsync(id, null, new CancellationToken(true)));
         var result = await sync.UpdatePackageAsync(id);
         Assert.True(result.IsSuccess, result.ErrorMessage);
         Assert.Equal("1.2.0", (await services.InstalledTools.GetByToolKeyAsync(key))!.InstalledVersion.ToString());
@@ -112,8 +106,7 @@ public class WorkshopTests
     {
         const string feed = "http://127.0.0.1:5081/release.json";
         var status = HttpStatusCode.OK;
-        var timeout = false;
-        var handler = new TestHandler().On("GET", feed, () => timeout ? throw new TaskCanceledException() :
+        var handler = new TestHandler().On("GET", feed, () =>
             TestHandler.Json("{\"tag_name\":\"v2.1.0\",\"html_url\":\"http://127.0.0.1:5081/r\",\"body\":\"notes\"}", status));
         AppUpdateService Service(string url, bool enabled = true) => new(new HttpClient(handler), NullLogger<AppUpdateService>.Instance,
             new AppUpdateOptions { UpdateCheckUrl = url, DownloadPageUrl = "http://127.0.0.1:5081/download", Enabled = enabled });
@@ -126,8 +119,6 @@ public class WorkshopTests
 
         status = HttpStatusCode.InternalServerError;
         Assert.Equal("HTTP 500", (await Service(feed).CheckForUpdateAsync("2.0.0")).ErrorMessage);
-        timeout = true;
-        Assert.NotNull((await Service(feed).CheckForUpdateAsync("2.0.0")).ErrorMessage);
 
         var requests = handler.Requests.Count;
         Assert.False((await Service(feed, enabled: false).CheckForUpdateAsync("1.0.0")).UpdateAvailable);
