@@ -1,6 +1,6 @@
 namespace OverlayOS.Infrastructure.Packages;
 
-#region JSON DTOs for OrphanedPackageService
+#region JSON DTOs for package manifests
 
 /// <summary>
 /// Manifest shape read back from an unindexed package folder. Every member is nullable so a partial
