@@ -405,7 +405,7 @@ public class WorkshopSyncService : IWorkshopSyncService
             ? new ToolAuthor(dto.Author.DisplayName, null, null)
             : ToolAuthor.Unknown;
 
-        // Package identifier must match toolPackage.json Package.Id and local ToolPackage.PackageId.
+        // Package identifier must match the manifest.json packageId and local ToolPackage.PackageId.
         var packageIdentifier = !string.IsNullOrWhiteSpace(dto.Identifier)
             ? dto.Identifier
             : dto.Id.ToString();
