@@ -119,7 +119,7 @@ public class AppDbContext(DbContextOptions<AppDbContext> options) : DbContext(op
             b.HasKey(x => x.Id);
             b.HasIndex(x => x.PackageId).IsUnique();
             b.Property(x => x.LatestVersion).HasConversion(VersionConverter);
-            b.Property(x => x.MinAppVersion).HasConversion((ValueConverter)VersionConverter);
+            b.Property(x => x.MinAppVersion).HasConversion(VersionConverter);
             b.ComplexProperty(x => x.Author);
             StringList(b.Property(x => x.PreviewUrls));
             StringList(b.Property(x => x.Tags));

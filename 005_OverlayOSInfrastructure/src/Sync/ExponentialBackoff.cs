@@ -22,8 +22,7 @@ public static class ExponentialBackoff
         var exponential = Math.Min(baseDelaySeconds * Math.Pow(2, attemptCount - 1), maxDelaySeconds);
         // The jitter factor lies in [0.75, 1.25), so a 20 s delay becomes between 15 and 25 s.
         var jitterFactor = 0.75 + (Jitter.NextDouble() * 0.5);
-        var delay = TimeSpan.FromSeconds(exponential * jitterFactor);
-        return delay;
+        return TimeSpan.FromSeconds(exponential * jitterFactor);
     }
 
     /// <summary>
