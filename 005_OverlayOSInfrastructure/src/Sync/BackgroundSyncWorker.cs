@@ -31,10 +31,10 @@ public sealed class BackgroundSyncWorker : IDisposable, ISyncStatusProvider
     /// These backing fields are read and written only under _statusLock; the public getters take
     /// the same lock.
     /// </summary>
-    private DateTimeOffset? LastSyncUtcValue;
-    private int PendingCountValue;
-    private bool IsSyncingValue;
-    private string? LastErrorMessageValue;
+    private DateTimeOffset? _lastSyncUtc;
+    private int _pendingCount;
+    private bool _isSyncing;
+    private string? _lastErrorMessage;
 
     private ISyncQueue SyncQueue { get; }
     private IUnitOfWork UnitOfWork { get; }
@@ -45,22 +45,22 @@ public sealed class BackgroundSyncWorker : IDisposable, ISyncStatusProvider
 
     public DateTimeOffset? LastSyncUtc
     {
-        get { lock (_statusLock) return LastSyncUtcValue; }
+        get { lock (_statusLock) return _lastSyncUtc; }
     }
 
     public int PendingCount
     {
-        get { lock (_statusLock) return PendingCountValue; }
+        get { lock (_statusLock) return _pendingCount; }
     }
 
     public bool IsSyncing
     {
-        get { lock (_statusLock) return IsSyncingValue; }
+        get { lock (_statusLock) return _isSyncing; }
     }
 
     public string? LastErrorMessage
     {
-        get { lock (_statusLock) return LastErrorMessageValue; }
+        get { lock (_statusLock) return _lastErrorMessage; }
     }
 
     public bool IsOnline => Connectivity.IsOnline;
@@ -250,12 +250,12 @@ public sealed class BackgroundSyncWorker : IDisposable, ISyncStatusProvider
     {
         lock (_statusLock)
         {
-            if (isSyncing.HasValue) IsSyncingValue = isSyncing.Value;
-            if (lastSyncUtc.HasValue) LastSyncUtcValue = lastSyncUtc.Value;
-            if (pendingCount.HasValue) PendingCountValue = pendingCount.Value;
+            if (isSyncing.HasValue) _isSyncing = isSyncing.Value;
+            if (lastSyncUtc.HasValue) _lastSyncUtc = lastSyncUtc.Value;
+            if (pendingCount.HasValue) _pendingCount = pendingCount.Value;
             // A null lastError leaves the previous message in place, except for a finished batch
             // (one with a sync time), whose null clears the error of an earlier batch.
-            if (lastError is not null || lastSyncUtc.HasValue) LastErrorMessageValue = lastError;
+            if (lastError is not null || lastSyncUtc.HasValue) _lastErrorMessage = lastError;
         }
 
         // The event is raised outside the lock, and its handlers run on the worker's thread.
