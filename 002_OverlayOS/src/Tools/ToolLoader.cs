@@ -16,8 +16,8 @@ public sealed class ToolLoadResult
     public AssemblyLoadContext? LoadContext { get; init; }
     public string? ErrorMessage { get; init; }
     
-    public static ToolLoadResult Succeeded(ITool Tool, AssemblyLoadContext loadContext)
-        => new() { Success = true, Tool = Tool, LoadContext = loadContext };
+    public static ToolLoadResult Succeeded(ITool tool, AssemblyLoadContext loadContext)
+        => new() { Success = true, Tool = tool, LoadContext = loadContext };
     
     public static ToolLoadResult Failed(string errorMessage)
         => new() { Success = false, ErrorMessage = errorMessage };
@@ -72,11 +72,11 @@ public sealed class ToolLoader
             // Needs a public parameterless constructor. Otherwise CreateInstance throws, and the
             // catch below reports it.
             var factory = (IToolFactory)Activator.CreateInstance(factoryType)!;
-            var Tool = factory.CreateTool();
+            var tool = factory.CreateTool();
             
-            _logger.Information("Tool {ToolKey} loaded successfully", Tool.ToolKey);
+            _logger.Information("Tool {ToolKey} loaded successfully", tool.ToolKey);
             
-            return ToolLoadResult.Succeeded(Tool, loadContext);
+            return ToolLoadResult.Succeeded(tool, loadContext);
         }
         catch (Exception ex)
         {
