@@ -52,7 +52,7 @@ public sealed class ServiceLocator : IDisposable
     private readonly Lazy<IToolPackageInstaller> _toolPackageInstaller;
     private readonly Lazy<IToolPackageUninstaller> _toolPackageUninstaller;
     private readonly Lazy<IPendingDeletionService> _pendingDeletionService;
-    private readonly Lazy<IWorkshopSyncService> _WorkshopSyncService;
+    private readonly Lazy<IWorkshopSyncService> _workshopSyncService;
     private readonly Lazy<IPackageSignatureService> _packageSignatureService;
     private readonly Lazy<IPermissionConsentService> _permissionConsentService;
     private readonly Lazy<ICacheService> _cacheService;
@@ -233,7 +233,7 @@ public sealed class ServiceLocator : IDisposable
                 new SerilogLoggerAdapter<ToolPackageUninstaller>());
         });
 
-        _WorkshopSyncService = new Lazy<IWorkshopSyncService>(() =>
+        _workshopSyncService = new Lazy<IWorkshopSyncService>(() =>
         {
             // The same WorkshopTimeoutSeconds value sets both the HttpClient timeout and the
             // options Timeout. For example, 30 gives 30 seconds to each. One client is created per
@@ -475,7 +475,7 @@ public sealed class ServiceLocator : IDisposable
     /// <summary>
     /// Gets the workshop sync service.
     /// </summary>
-    public IWorkshopSyncService WorkshopSyncService => _WorkshopSyncService.Value;
+    public IWorkshopSyncService WorkshopSyncService => _workshopSyncService.Value;
 
     /// <summary>
     /// Gets the sync queue for offline persistence.
