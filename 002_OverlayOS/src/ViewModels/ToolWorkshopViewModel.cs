@@ -44,7 +44,7 @@ public partial class ToolWorkshopViewModel : ObservableObject
     private FilterTab _selectedFilterTab;
 
     [ObservableProperty]
-    private ToolWorkshopItem? _selectedtool;
+    private ToolWorkshopItem? _selectedTool;
 
     [ObservableProperty]
     private int _totalCount;
@@ -53,11 +53,11 @@ public partial class ToolWorkshopViewModel : ObservableObject
     private int _installedCount;
 
     [ObservableProperty]
-    private bool _hastools;
+    private bool _hasTools;
 
-    private readonly ObservableCollection<ToolWorkshopItem> _alltools = new();
+    private readonly ObservableCollection<ToolWorkshopItem> _allTools = new();
 
-    public ObservableCollection<ToolWorkshopItem> tools { get; } = new();
+    public ObservableCollection<ToolWorkshopItem> Tools { get; } = new();
     
     public ObservableCollection<ToolWorkshopItem> FilteredTools { get; } = new();
 
@@ -98,9 +98,9 @@ public partial class ToolWorkshopViewModel : ObservableObject
         // Sets the backing field so OnSelectedFilterTabChanged does not run before any data has
         // loaded.
         _selectedFilterTab = FilterTabs[0];
-        // Not awaited. LoadtoolsAsync catches its own exceptions, and the "All" tab is already
+        // Not awaited. LoadToolsAsync catches its own exceptions, and the "All" tab is already
         // selected when it first filters.
-        LoadtoolsAsync();
+        LoadToolsAsync();
         
         // Listen for uninstall events to update button state
         WeakReferenceMessenger.Default.Register<ToolUninstalledMessage>(this, (_, msg) =>
@@ -111,11 +111,11 @@ public partial class ToolWorkshopViewModel : ObservableObject
             {
                 // Exact, case-sensitive ID comparison, unlike the OrdinalIgnoreCase matching used
                 // elsewhere.
-                var item = _alltools.FirstOrDefault(t => t.PackageId == msg.Value);
+                var item = _allTools.FirstOrDefault(t => t.PackageId == msg.Value);
                 if (item != null)
                 {
                     item.IsInstalled = false;
-                    InstalledCount = _alltools.Count(w => w.IsInstalled);
+                    InstalledCount = _allTools.Count(w => w.IsInstalled);
                 }
             });
         });
@@ -138,14 +138,14 @@ public partial class ToolWorkshopViewModel : ObservableObject
         var ct = _previewCacheCts.Token;
         
         // Clear cached preview from previous tool to stop playback
-        if (Selectedtool != null)
+        if (SelectedTool != null)
         {
-            Selectedtool.IsSelected = false;
-            Selectedtool.CachedPreviewPath = null;
+            SelectedTool.IsSelected = false;
+            SelectedTool.CachedPreviewPath = null;
         }
         
         item.IsSelected = true;
-        Selectedtool = item;
+        SelectedTool = item;
         
         // Cache preview media in background (fire and forget with cancellation support)
         if (!string.IsNullOrEmpty(item.AnimatedPreviewPath))
@@ -439,8 +439,8 @@ public partial class ToolWorkshopViewModel : ObservableObject
                 _notificationService.ShowInfo($"Updated '{item.Name}' successfully.", "Update Complete");
                 WeakReferenceMessenger.Default.Send(new ToolInstalledMessage(item.PackageId));
                 // The reload replaces every item, including the one just updated. If a load is
-                // already in progress, the guard in LoadtoolsAsync skips this reload.
-                await LoadtoolsAsync(forceSync: true, cancellationToken: cancellationToken);
+                // already in progress, the guard in LoadToolsAsync skips this reload.
+                await LoadToolsAsync(forceSync: true, cancellationToken: cancellationToken);
             }
             else
             {
@@ -490,7 +490,7 @@ public partial class ToolWorkshopViewModel : ObservableObject
             {
                 item.IsInstalled = false;
                 // Recounted from the full list, so the total cannot drift from the item flags.
-                InstalledCount = _alltools.Count(w => w.IsInstalled);
+                InstalledCount = _allTools.Count(w => w.IsInstalled);
                 _notificationService.ShowInfo($"Uninstalled '{item.Name}'", "Tool Removed");
                 
                 // Notify sidebar to update
@@ -627,7 +627,7 @@ public partial class ToolWorkshopViewModel : ObservableObject
     [RelayCommand]
     private async Task RefreshAsync()
     {
-        await LoadtoolsAsync(forceSync: true);
+        await LoadToolsAsync(forceSync: true);
     }
     
     /// <summary>
@@ -640,7 +640,7 @@ public partial class ToolWorkshopViewModel : ObservableObject
         System.Windows.Application.Current.Dispatcher.Invoke(UpdateRunningStates);
     }
 
-    private async Task LoadtoolsAsync(bool forceSync = false, CancellationToken cancellationToken = default)
+    private async Task LoadToolsAsync(bool forceSync = false, CancellationToken cancellationToken = default)
     {
         // Re-entry guard. A call made while a load is running returns at once, so a forced reload
         // requested during a load is dropped rather than queued.
@@ -675,9 +675,9 @@ public partial class ToolWorkshopViewModel : ObservableObject
 
             var entries = await _catalogRepository.GetAllAsync(cancellationToken);
 
-            // The list is rebuilt from new item objects. Selectedtool moves to the new item of its
+            // The list is rebuilt from new item objects. SelectedTool moves to the new item of its
             // package below; an item captured by a running command keeps its old object.
-            _alltools.Clear();
+            _allTools.Clear();
 
             // Sorted with the default culture-aware string comparison on DisplayName.
             foreach (var entry in entries.OrderBy(e => e.DisplayName))
@@ -718,20 +718,20 @@ public partial class ToolWorkshopViewModel : ObservableObject
                 // an update is listed.
                 item.InstalledVersion = item.IsInstalled ? item.Version : null;
                 item.IsUpdateAvailable = false;
-                _alltools.Add(item);
+                _allTools.Add(item);
             }
 
             // Must run after every item's IsInstalled is set, because uninstalled items are
             // skipped, and before the counts and filters are computed.
             await ApplyUpdateStateAsync(cancellationToken);
-            TotalCount = _alltools.Count;
-            InstalledCount = _alltools.Count(w => w.IsInstalled);
+            TotalCount = _allTools.Count;
+            InstalledCount = _allTools.Count(w => w.IsInstalled);
             // With its package gone the selection is cleared, and ApplyFilters selects the first.
-            var reselected = _alltools.FirstOrDefault(t => t.PackageId == Selectedtool?.PackageId);
+            var reselected = _allTools.FirstOrDefault(t => t.PackageId == SelectedTool?.PackageId);
             if (reselected != null)
                 await SelectToolAsync(reselected);
             else
-                Selectedtool = null;
+                SelectedTool = null;
             ApplyFilters();
             _logger.Information("Loaded {Count} tools in workshop ({Installed} installed)", TotalCount, InstalledCount);
         }
@@ -771,7 +771,7 @@ public partial class ToolWorkshopViewModel : ObservableObject
     private void ApplyFilters()
     {
         FilteredTools.Clear();
-        var query = _alltools.AsEnumerable();
+        var query = _allTools.AsEnumerable();
         // The "All" tab has a null category and passes every item.
         if (SelectedFilterTab?.Category != null)
         {
@@ -791,10 +791,10 @@ public partial class ToolWorkshopViewModel : ObservableObject
         {
             FilteredTools.Add(item);
         }
-        Hastools = FilteredTools.Count > 0;
+        HasTools = FilteredTools.Count > 0;
         // Auto-selects the first match only when nothing is selected, so filtering never replaces
         // an existing selection.
-        if (FilteredTools.Count > 0 && Selectedtool == null)
+        if (FilteredTools.Count > 0 && SelectedTool == null)
         {
             _ = SelectToolAsync(FilteredTools[0]);
         }
@@ -838,7 +838,7 @@ public partial class ToolWorkshopViewModel : ObservableObject
                 u => u,
                 StringComparer.OrdinalIgnoreCase);
             int updateCount = 0;
-            foreach (var item in _alltools)
+            foreach (var item in _allTools)
             {
                 if (!item.IsInstalled)
                 {
@@ -878,7 +878,7 @@ public partial class ToolWorkshopViewModel : ObservableObject
 
     private void UpdateRunningStates()
     {
-        foreach (var item in _alltools)
+        foreach (var item in _allTools)
         {
             // Each call rescans the install folders and reads manifests for every installed item.
             item.IsRunning = item.IsInstalled && IsToolRunningForPackage(item.PackageId);
