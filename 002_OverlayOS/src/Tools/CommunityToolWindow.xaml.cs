@@ -20,10 +20,10 @@ public partial class CommunityToolWindow : ToolWindowBase
 
     private readonly ILogger _logger = Serilog.Log.ForContext<CommunityToolWindow>();
 
-    public CommunityToolWindow(string ToolKey, string displayName, string installPath, string entryDll,
+    public CommunityToolWindow(string toolKey, string displayName, string installPath, string entryDll,
         ToolWindowInit init)
     {
-        _toolKey = ToolKey;
+        _toolKey = toolKey;
         DisplayName = displayName;
         _installPath = installPath;
         _entryDll = entryDll;
