@@ -170,9 +170,9 @@ public class ToolPackage
         // three required arguments above.
         Description = description?.Trim() ?? string.Empty;
         Version = version;
-        // A null author falls back to a new "Unknown" author here, while CreateBuiltIn supplies
+        // A null author falls back to ToolAuthor.Unknown here, while CreateBuiltIn supplies
         // ToolAuthor.BuiltIn before reaching this line.
-        Author = options.Author ?? new ToolAuthor("Unknown");
+        Author = options.Author ?? ToolAuthor.Unknown;
         Source = options.Source;
         Category = options.Category;
         Icon = options.Icon;
